@@ -220,4 +220,25 @@ namespace AutoGuardadoRevit.UI
         }
         public string GetName() { return "FENDELOR AutoSave — guardar documentos seleccionados"; }
     }
+
+    sealed class OrganizeRequestHandler : Autodesk.Revit.UI.IExternalEventHandler
+    {
+        readonly Engine.AutoSaveEngine _engine;
+        public Action<string> Completed { get; set; }
+        public OrganizeRequestHandler(Engine.AutoSaveEngine engine) { _engine = engine; }
+        public void Execute(Autodesk.Revit.UI.UIApplication application)
+        {
+            string message;
+            // Like SaveRequestHandler, a failure becomes a message instead of escaping into Revit.
+            try { message = _engine.OrganizeDocumentTabs(application); }
+            catch (Exception error)
+            {
+                Logger.Error("Organización manual de pestañas fallida.", error);
+                message = L("The tabs could not be organized.", "No se pudieron organizar las pestañas.");
+            }
+            if (Completed != null) Completed(message);
+        }
+        public string GetName() { return "FENDELOR AutoSave — organizar pestañas"; }
+        static string L(string en, string es) { return LocalizationService.IsEnglish ? en : es; }
+    }
 }

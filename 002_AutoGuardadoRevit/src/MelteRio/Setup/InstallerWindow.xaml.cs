@@ -86,7 +86,7 @@ namespace MelteRio.Setup
             }
             catch (Exception ex)
             {
-                NoticeWindow.Show(this, L("The operation could not be completed; the previous files were restored.", "No se pudo completar la operación; se restauraron los archivos anteriores."),
+                NoticeWindow.Show(this, L("The operation could not be completed. See the technical details.", "No se pudo completar la operación. Consulta los detalles técnicos."),
                     L("Setup error", "Error de instalación"), true, ex.ToString());
             }
             finally { ActionButton.IsEnabled = CloseButton.IsEnabled = true; }

@@ -171,10 +171,15 @@ namespace AutoGuardadoRevit.Tests
         public void GuardStopsAnotherColorizerResumesItAndReportsOneThatKeepsRunning()
         {
             DocumentTabEventUtils.IsUpdatingDocumentTabs = true;
-            using (var guard = new TabColorizerGuard(() => true, () => true, () => new[] { typeof(DocumentTabEventUtils).Assembly }))
+            int releases = 0;
+            using (var guard = new TabColorizerGuard(() => true, () => ++releases > 1, () => new[] { typeof(DocumentTabEventUtils).Assembly }))
             {
                 Assert.True(guard.Enforce(true, null));
                 Assert.False(DocumentTabEventUtils.IsUpdatingDocumentTabs);
+                // A refused release keeps the colouriser paused until a later release succeeds.
+                Assert.True(guard.Enforce(false, new UIApplication(null)));
+                Assert.False(DocumentTabEventUtils.IsUpdatingDocumentTabs);
+                Assert.True(guard.Enforce(true, null));
                 Assert.True(guard.Enforce(false, new UIApplication(null)));
                 Assert.True(DocumentTabEventUtils.IsUpdatingDocumentTabs);
                 DocumentTabEventUtils.IgnoresStop = true;

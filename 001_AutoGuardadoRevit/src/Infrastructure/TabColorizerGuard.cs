@@ -64,16 +64,17 @@ namespace AutoGuardadoRevit.Infrastructure
                     else if (_release() && application != null && _paused.Count > 0)
                     {
                         // After a successful release, only the most recently paused controller is
-                        // asked to resume grouping.
+                        // asked to resume grouping; until then the paused list is kept.
                         _paused.Last().GetMethod("StartGroupingDocumentTabs",
                             new[] { typeof(UIApplication) })?.Invoke(null, new object[] { application });
+                        _paused.Clear();
                     }
                     _retryConfigUtc = DateTime.UtcNow.AddSeconds(2);
                 }
                 catch (Exception ex) { Report(ex); _retryConfigUtc = DateTime.UtcNow.AddSeconds(10); }
             }
-            // When disabled, nothing counts as paused any more and the call reports success.
-            if (!enabled) { _paused.Clear(); Status = ""; return true; }
+            // When disabled, the call reports success.
+            if (!enabled) { Status = ""; return true; }
 
             if (System.Threading.Interlocked.Exchange(ref _assembliesChanged, 0) != 0)
                 foreach (var assembly in _assemblies())

@@ -79,8 +79,8 @@ namespace AutoGuardadoRevit.Infrastructure
             if (System.Threading.Interlocked.Exchange(ref _assembliesChanged, 0) != 0)
                 foreach (var assembly in _assemblies())
                 {
-                var dynamo = assembly.GetType("PyRevitLabs.PyRevit.Runtime.DocumentTabEventUtils", false);
-                if (dynamo != null && !_controllers.Contains(dynamo)) _controllers.Add(dynamo);
+                var pyRevitTabs = assembly.GetType("PyRevitLabs.PyRevit.Runtime.DocumentTabEventUtils", false);
+                if (pyRevitTabs != null && !_controllers.Contains(pyRevitTabs)) _controllers.Add(pyRevitTabs);
                 var assemblyName = assembly.GetName().Name;
                 // Only assemblies whose name contains one of these fragments are searched, which
                 // limits reflection to likely colourisers.

@@ -70,7 +70,7 @@ namespace AutoGuardadoRevit.Infrastructure
         internal static bool TryValue(string text,out string value)
         {
             var values=FindValues(text); value=null; if (values.Count!=1) { return false; }
-            value=values[0].Item3; bool parsed; return bool.TryParse(value,out parsed);
+            value=values[0].Item3; return bool.TryParse(value,out _);
         }
         private static List<Tuple<int,int,string>> FindValues(string text)
         {

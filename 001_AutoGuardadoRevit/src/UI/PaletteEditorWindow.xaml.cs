@@ -156,10 +156,9 @@ namespace AutoGuardadoRevit.UI
         }
         void Save_Click(object sender, RoutedEventArgs e)
         {
-            string[] hex; byte b;
-            // The same variable b is reused only to test that each field parses. The values
-            // themselves come from the cells.
-            if (!byte.TryParse(RedTextBox.Text, out b) || !byte.TryParse(GreenTextBox.Text, out b) || !byte.TryParse(BlueTextBox.Text, out b) || !TabPalettes.TryParse(HexTextBox.Text, out hex) || hex.Length != 1)
+            string[] hex;
+            // Each field is only tested to parse. The values themselves come from the cells.
+            if (!byte.TryParse(RedTextBox.Text, out _) || !byte.TryParse(GreenTextBox.Text, out _) || !byte.TryParse(BlueTextBox.Text, out _) || !TabPalettes.TryParse(HexTextBox.Text, out hex) || hex.Length != 1)
             {
                 NoticeWindow.Show(this, LocalizationService.IsEnglish ? "Enter RGB values from 0 to 255 and a color in #RRGGBB format." : "Introduce RGB de 0 a 255 y un color con formato #RRGGBB.", null, true, "");
                 return;

@@ -434,8 +434,7 @@ namespace AutoGuardadoRevit.UI
         /// </summary>
         private bool CollectColors()
         {
-            string[] ignored;
-            if (!TabPalettes.TryParse(ProjectCustomColorsTextBox.Text, out ignored) || !TabPalettes.TryParse(FamilyCustomColorsTextBox.Text, out ignored))
+            if (!TabPalettes.TryParse(ProjectCustomColorsTextBox.Text, out _) || !TabPalettes.TryParse(FamilyCustomColorsTextBox.Text, out _))
             {
                 NoticeWindow.Show(this, L("Use colors in #RRGGBB format.", "Usa colores con formato #RRGGBB."), null, true, "");
                 return false;

@@ -265,7 +265,7 @@ namespace MelteRio.Setup
             {
                 if (maintenanceExecutable.Length < 100) throw new InvalidDataException("Invalid maintenance executable.");
                 changes[Path.Combine(root, MaintenanceName)] = maintenanceExecutable;
-                changes[Path.Combine(root, "FENDELOR_AutoSave_Mantenimiento.exe.config")] =
+                changes[Path.Combine(root, MaintenanceName + ".config")] =
                     Encoding.UTF8.GetBytes("<configuration><startup><supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.8\"/></startup></configuration>");
             }
             // Registration runs only after every file is written, so a failure while registering

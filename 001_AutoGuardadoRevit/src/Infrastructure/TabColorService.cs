@@ -37,7 +37,7 @@ namespace AutoGuardadoRevit.Infrastructure
             return _guard.Enforce(settings.ColorTabs && (settings.TabColors.Projects || settings.TabColors.Families), application);
         }
 
-        /// <summary>Colors tabs and, only as an allowed optional feature, groups them. Grouping is best effort and isolated from guardado.</summary>
+        /// <summary>Colors tabs and, when allowed, groups them. Grouping is best effort and kept apart from saving.</summary>
         public void Update(UIApplication application, AutoSaveSettings settings,
             Dictionary<Document, string> colors, bool allowGrouping = true)
         {

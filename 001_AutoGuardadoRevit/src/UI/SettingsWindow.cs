@@ -403,8 +403,7 @@ namespace AutoGuardadoRevit.UI
             foreach (bool family in new[] { false, true })
             {
                 var box = family ? FamilyCustomColorsTextBox : ProjectCustomColorsTextBox;
-                string[] custom;
-                bool valid = TabPalettes.TryParse(box.Text, out custom);
+                bool valid = TabPalettes.TryParse(box.Text, out _);
                 // An invalid custom list is only flagged here with an orange border. CollectColors
                 // is what blocks saving it.
                 box.BorderBrush = valid ? new SolidColorBrush(Color.FromRgb(0x28, 0x5B, 0x87)) : Brushes.OrangeRed;
